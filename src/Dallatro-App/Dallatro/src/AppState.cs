@@ -50,7 +50,7 @@ namespace Dallatro.Core
 
             if (string.IsNullOrEmpty(state.StoredRaw))
             {
-                state.State = state.Terminals.Count == 0 ? LicenceState.NoTerminals : LicenceState.NotLicensed;
+                state.State = state.Terminals.Count == 0 ? LicenceState.NoTerminals : LicenceState.NotActivated;
                 state.Uncovered = state.Terminals;
                 return state;
             }
