@@ -148,6 +148,7 @@ namespace Dallatro.Core
                 }
             }
             catch (CryptographicException) { return false; }
+            catch (DivideByZeroException) { return false; }   // Mono, on a modulus of zeros
         }
 
         private static DateTime FromUnix(long seconds)

@@ -21,12 +21,27 @@ namespace Dallatro.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
         }
 
+        /// <summary>Seven fields and 512 hex digits of signature, which no key in this build verifies.</summary>
+        protected static readonly string WellFormedRecord =
+            "M2|lic-1|*|1760000000|4102444800|auto-adx,auto-rsi|" + new string('a', 512);
+
         /// <summary>Makes a MetaTrader data folder holding the given MQL folder.</summary>
         protected string AddTerminal(string name, string mql = "MQL5")
         {
             string path = Path.Combine(Root, "MetaQuotes", "Terminal", name);
             Directory.CreateDirectory(Path.Combine(path, mql));
             return path;
+        }
+
+        /// <summary>Runs a console command as Program.Main hands it on, and returns what it printed.</summary>
+        protected static string Console(params string[] args)
+        {
+            var output = new StringWriter();
+            TextWriter previous = System.Console.Out;
+            System.Console.SetOut(output);
+            try { Assert.True(Dallatro.Diagnostics.Handled(args)); }
+            finally { System.Console.SetOut(previous); }
+            return output.ToString();
         }
 
         public virtual void Dispose()
