@@ -35,5 +35,37 @@ namespace Dallatro.Tests
             Assert.Contains("REASON    : " + SignatureMismatch, output);
             Assert.False(File.Exists(AppState.StorePath));
         }
+
+        // --claim and --release ask the licence server stand-in that stubs/run starts.
+
+        [Fact]
+        public void ClaimIsRefusedByTheServerAndKeepsNoKey()
+        {
+            AddTerminal("A");
+
+            string output = Console("--claim", "mntm_0123456789abcdef");
+
+            Assert.Contains("VERDICT   : refused", output);
+            Assert.Contains("REASON    : That licence key was not recognised by the licensing server", output);
+            Assert.False(File.Exists(SeatStore.KeyPath));
+        }
+
+        [Fact]
+        public void ReleaseClearsTheLocalLicenceWhenTheServerDoesNotKnowTheKey()
+        {
+            AddTerminal("A");
+            string copy = TerminalFinder.Find()[0].RecordPath;
+            SeatStore.SaveKey("mntm_0123456789abcdef");
+            RecordStore.Write(AppState.StorePath, WellFormedRecord);
+            RecordStore.Write(copy, WellFormedRecord);
+
+            string output = Console("--release");
+
+            Assert.Contains("VERDICT   : released", output);
+            Assert.Contains("the server did not recognise the key", output);
+            Assert.Null(SeatStore.ReadKey());
+            Assert.False(File.Exists(AppState.StorePath));
+            Assert.False(File.Exists(copy));
+        }
     }
 }
