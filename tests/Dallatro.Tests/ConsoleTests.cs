@@ -43,7 +43,7 @@ namespace Dallatro.Tests
         {
             AddTerminal("A");
 
-            string output = Console("--claim", "mntm_0123456789abcdef");
+            string output = Console("--claim", Key);
 
             Assert.Contains("VERDICT   : refused", output);
             Assert.Contains("REASON    : That licence key was not recognised by the licensing server", output);
@@ -53,11 +53,7 @@ namespace Dallatro.Tests
         [Fact]
         public void ReleaseClearsTheLocalLicenceWhenTheServerDoesNotKnowTheKey()
         {
-            AddTerminal("A");
-            string copy = TerminalFinder.Find()[0].RecordPath;
-            SeatStore.SaveKey("mntm_0123456789abcdef");
-            RecordStore.Write(AppState.StorePath, WellFormedRecord);
-            RecordStore.Write(copy, WellFormedRecord);
+            string copy = StoreLicence();
 
             string output = Console("--release");
 
@@ -66,6 +62,7 @@ namespace Dallatro.Tests
             Assert.Null(SeatStore.ReadKey());
             Assert.False(File.Exists(AppState.StorePath));
             Assert.False(File.Exists(copy));
+            Assert.False(File.Exists(SeatStore.StatePath));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Dallatro.Core;
 using Xunit;
 
 // One process-wide XDG_CONFIG_HOME, so the tests take turns.
@@ -25,12 +26,29 @@ namespace Dallatro.Tests
         protected static readonly string WellFormedRecord =
             "M2|lic-1|*|1760000000|4102444800|auto-adx,auto-rsi|" + new string('a', 512);
 
+        protected const string Key = "mntm_0123456789abcdef";
+
         /// <summary>Makes a MetaTrader data folder holding the given MQL folder.</summary>
         protected string AddTerminal(string name, string mql = "MQL5")
         {
             string path = Path.Combine(Root, "MetaQuotes", "Terminal", name);
             Directory.CreateDirectory(Path.Combine(path, mql));
             return path;
+        }
+
+        /// <summary>
+        /// An activated PC as far as the disk goes: one terminal, the stored key, the record in the
+        /// store and beside the terminal, and seat.json. Returns the terminal's copy.
+        /// </summary>
+        protected string StoreLicence()
+        {
+            AddTerminal("A");
+            string copy = TerminalFinder.Find()[0].RecordPath;
+            SeatStore.SaveKey(Key);
+            RecordStore.Write(AppState.StorePath, WellFormedRecord);
+            RecordStore.Write(copy, WellFormedRecord);
+            SeatStore.Save(new SeatState { PcId = "this-pc", SeatLimit = 2 });
+            return copy;
         }
 
         /// <summary>Runs a console command as Program.Main hands it on, and returns what it printed.</summary>
