@@ -12,8 +12,7 @@ namespace Dallatro.Tests
         public void DiagReportsTerminalsAndAStoredRecordThatDoesNotVerify()
         {
             string terminal = AddTerminal("A");
-            Directory.CreateDirectory(AppState.StoreFolder);
-            File.WriteAllText(AppState.StorePath, WellFormedRecord + "\n");
+            RecordStore.Write(AppState.StorePath, WellFormedRecord);
 
             string output = Console("--diag");
 
