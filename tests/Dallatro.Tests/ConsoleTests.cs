@@ -50,6 +50,18 @@ namespace Dallatro.Tests
         }
 
         [Fact]
+        public void ClaimRefusedForAnotherKeyKeepsTheKeyStoredBefore()
+        {
+            AddTerminal("A");
+            SeatStore.SaveKey(Key);
+
+            string output = Console("--claim", "mntm_fedcba9876543210");
+
+            Assert.Contains("VERDICT   : refused", output);
+            Assert.Equal(Key, SeatStore.ReadKey());
+        }
+
+        [Fact]
         public void ReleaseClearsTheLocalLicenceWhenTheServerDoesNotKnowTheKey()
         {
             string copy = StoreLicence();

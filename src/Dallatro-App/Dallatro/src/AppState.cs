@@ -110,6 +110,7 @@ namespace Dallatro.Core
                 return "That does not look like a licence key. Keys begin with mntm_ and are a single word.";
 
             Directory.CreateDirectory(StoreFolder);
+            string previous = SeatStore.ReadKey();
 
             try { SeatStore.SaveKey(cleaned); }
             catch (Exception ex) { return "The licence key could not be stored: " + ex.Message; }
@@ -117,8 +118,12 @@ namespace Dallatro.Core
             RenewalOutcome outcome = await LicenceClient.ClaimAsync(cleaned, TerminalFinder.Find());
             if (!outcome.Succeeded)
             {
-                // Do not keep a key the server does not recognise.
-                if (outcome.Status == ApiStatus.Unauthorized) SeatStore.DeleteKey();
+                // Do not keep a key the server does not recognise; the key stored before it stays.
+                if (outcome.Status == ApiStatus.Unauthorized)
+                {
+                    if (previous == null || previous == cleaned) SeatStore.DeleteKey();
+                    else SeatStore.SaveKey(previous);
+                }
                 return outcome.Message;
             }
             return null;
