@@ -93,22 +93,22 @@ namespace Dallatro
             Line("  api       : " + ApiClient.BaseUrl);
             Line("  key       : " + (state.HasKey ? "stored" : "none"));
 
-            SeatState g = state.Seat;
-            if (g.SeatLimit > 0)
+            SeatState seat = state.Seat;
+            if (seat.SeatLimit > 0)
             {
-                Line("  seats     : " + g.Seats.Count + " of " + g.SeatLimit);
+                Line("  seats     : " + seat.Seats.Count + " of " + seat.SeatLimit);
             }
-            if (g.PaidUntilDate is DateTime until)
+            if (seat.PaidUntilDate is DateTime until)
             {
                 Line("  paid to   : " + until.ToString("u"));
             }
-            if (g.LastSuccessDate is DateTime last)
+            if (seat.LastSuccessDate is DateTime last)
             {
                 Line("  last ok   : " + last.ToString("u"));
             }
-            if (g.LastError != null)
+            if (seat.LastError != null)
             {
-                Line("  last err  : " + g.LastError);
+                Line("  last err  : " + seat.LastError);
             }
 
             Line(string.Empty);

@@ -28,7 +28,7 @@ namespace Dallatro
         private readonly Panel _content;
         private Button _refreshButton;
         private TickBox _startWithWindows;
-        private Dallatro.Core.AppState _state;
+        private AppState _state;
         private bool _busy;
         private bool _settingStartup;
 
@@ -154,7 +154,7 @@ namespace Dallatro
             y += Theme.S(34);
 
             string advice = _state.Error ?? LicenceStateInfo.Advice(_state.State);
-            _content.Controls.Add(Wrapped(advice, Theme.Body, Theme.Muted, Theme.S(ContentRight - ContentLeft), Theme.S(ContentLeft), ref y, Theme.S(22)));
+            _content.Controls.Add(Wrapped(advice, Theme.Body, Theme.Muted, WrapWidth, Theme.S(ContentLeft), ref y, Theme.S(22)));
             y += Theme.S(14);
 
             LicenceSection(ref y);
@@ -457,9 +457,9 @@ namespace Dallatro
                     return;
                 }
 
-                string formatError = await _state.ApplyKeyAsync(entered);
+                string refusal = await _state.ApplyKeyAsync(entered);
                 Reload();
-                if (formatError != null) MessageBox.Show(this, formatError, "Dallatro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (refusal != null) MessageBox.Show(this, refusal, "Dallatro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 else ReportWritten();
             }
             catch (Exception ex)
