@@ -132,7 +132,7 @@ namespace Dallatro
         public override Size GetPreferredSize(Size proposed)
         {
             Size text = TextRenderer.MeasureText(Text, Font);
-            return new Size(Theme.S(BoxSize) + Theme.S(8) + text.Width, Math.Max(Theme.S(BoxSize), text.Height));
+            return new Size(Theme.S(BoxSize) + Theme.S(Gap) + text.Width, Math.Max(Theme.S(BoxSize), text.Height));
         }
 
         protected override void OnTextChanged(EventArgs e)
@@ -176,7 +176,7 @@ namespace Dallatro
                 }
             }
 
-            int textLeft = size + Theme.S(8);
+            int textLeft = size + Theme.S(Gap);
             Rectangle textArea = new Rectangle(textLeft, 0, ClientSize.Width - textLeft, ClientSize.Height);
             TextRenderer.DrawText(graphics, Text, Font, textArea,
                 _hover ? Theme.Text : ForeColor,
