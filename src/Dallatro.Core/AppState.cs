@@ -13,7 +13,7 @@ namespace Dallatro.Core
         {
         }
 
-        /// <summary>Folder holding licence records — %APPDATA%\Monematics, per user.</summary>
+        /// <summary>Folder holding licence records — %APPDATA%\Dallatro, per user.</summary>
         public static string StoreFolder
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dallatro"); }

@@ -149,7 +149,7 @@ namespace Dallatro
             Line(string.Empty);
         }
 
-        // ---- checking a record-file before it govern anything ----------------
+        // ---- checking a record-file before it governs anything ---------------
         //
         // --verify <path> reads a downloaded record and says what the app
         // would make of it, without touching the app or this PC's licence.
