@@ -178,7 +178,7 @@ namespace Dallatro
             {
                 contents = File.ReadAllText(path).Trim();
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 Line("Could not read the file: " + e.Message);
                 Line(string.Empty);

@@ -35,6 +35,15 @@ namespace Dallatro.Tests
             Assert.False(File.Exists(AppState.StorePath));
         }
 
+        [Fact]
+        public void VerifyReportsAFileThatCannotBeRead()
+        {
+            // Write-only, even for root: a file this user may not read.
+            string output = Console("--verify", "/proc/sys/vm/drop_caches");
+
+            Assert.Contains("Could not read the file: ", output);
+        }
+
         // --claim and --release ask the licence server stand-in that stubs/run starts.
 
         [Fact]
