@@ -150,7 +150,7 @@ namespace Dallatro
             var dot = new StatusDot(LicenceStateInfo.Colour(_state.State));
             dot.Location = new Point(Theme.S(ContentLeft), y + Theme.S(4));
             _content.Controls.Add(dot);
-            _content.Controls.Add(Position(Theme.Label(LicenceStateInfo.Headline(_state.State), new Font("Segoe UI Semibold", 12f), Theme.Text), Theme.S(46), y));
+            _content.Controls.Add(Position(Theme.Label(LicenceStateInfo.Headline(_state.State), Theme.Headline, Theme.Text), Theme.S(46), y));
             y += Theme.S(34);
 
             string advice = _state.Error ?? LicenceStateInfo.Advice(_state.State);

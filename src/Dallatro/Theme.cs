@@ -20,6 +20,7 @@ namespace Dallatro
         public static readonly Font Body = new Font("Segoe UI", 9F);
         public static readonly Font BodySemi = new Font("Segoe UI Semibold", 9F);
         public static readonly Font Title = new Font("Segoe UI Semibold", 15F);
+        public static readonly Font Headline = new Font("Segoe UI Semibold", 12F);
         public static readonly Font Mono = new Font("Consolas", 8.5F);
         public static readonly Font MonoSmall = new Font("Consolas", 8F);
 

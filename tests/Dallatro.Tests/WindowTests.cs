@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -22,6 +23,17 @@ namespace Dallatro.Tests
             {
                 Assert.Equal(LicenceState.NotActivated, window.State);
                 Assert.Contains(MachineId.FromDataPath(terminal), TextsOf(window));
+            }
+        }
+
+        [Fact]
+        public void ReloadDrawsTheHeadlineWithTheSameFontInsteadOfANewOne()
+        {
+            using (var window = new StatusForm())
+            {
+                Font before = HeadlineOf(window).Font;
+                window.Reload();
+                Assert.Same(before, HeadlineOf(window).Font);
             }
         }
 
@@ -89,6 +101,16 @@ namespace Dallatro.Tests
                     else key.SetValue("Dallatro", before);
                 }
             }
+        }
+
+        private static Control HeadlineOf(StatusForm window)
+        {
+            return AllOf(window).First(c => c.Text == LicenceStateInfo.Headline(window.State));
+        }
+
+        private static IEnumerable<Control> AllOf(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllOf(c)));
         }
 
         private static IEnumerable<string> TextsOf(Control parent)
