@@ -115,7 +115,7 @@ namespace Dallatro.Tests
 
         private static IEnumerable<string> TextsOf(Control parent)
         {
-            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c.Text }.Concat(TextsOf(c)));
+            return AllOf(parent).Select(c => c.Text);
         }
     }
 }
